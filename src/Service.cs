@@ -1205,7 +1205,6 @@ public class Service : IService
             {
                 articulos = bd.datatableBD("SELECT DISTINCT(COD1_ART) FROM tblGpoArticulos WHERE COD_AGR IN (" + Grupos.Substring(0, Grupos.Length - 1) + ")  order by COD1_ART;");
             }
-            else
             {
                 if (receta == false)
                 {
@@ -1261,7 +1260,7 @@ public class Service : IService
             {
                 foreach (DataRow row in articulos.Rows)
                 {
-                    DataTable tablag = bd.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, ES_ANTIBIOTICO from tblcatarticulos where COD1_ART = '" + row["COD1_ART"].ToString() + "';");
+                    DataTable tablag = bd.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART from tblcatarticulos where COD1_ART = '" + row["COD1_ART"].ToString() + "';");
                     foreach (DataRow r in tablag.Rows)
                     {
                         tabla.ImportRow(r);
@@ -1297,7 +1296,7 @@ public class Service : IService
             {
                 foreach (DataRow row in articulos.Rows)
                 {
-                    DataTable tablag = bd.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, ES_ANTIBIOTICO from tblcatarticulos where COD1_ART = '" + row["COD1_ART"].ToString() + "';");
+                    DataTable tablag = bd.datatableBD("select COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART from tblcatarticulos where COD1_ART = '" + row["COD1_ART"].ToString() + "';");
                     foreach (DataRow r in tablag.Rows)
                     {
                         tabla.ImportRow(r);
@@ -2184,6 +2183,6 @@ public class Service : IService
         return composite;
     }
 
-    private string imgDefaule = "";
+    private string imgDefaule = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR42mP4//8/AAX+Av4zEpUUAAAAAElFTkSuQmCC";
     private static string archivo="";
 }
