@@ -16,13 +16,25 @@ public class ServiceTests
     static readonly IService servicio =
         new ChannelFactory<IService>(new BasicHttpBinding(), "http://127.0.0.1:8080/Service.svc").CreateChannel();
 
-    static object Sql(string sql)
+    static object Sql(string sql, params object[] valores)
     {
         using (MySqlConnection cxn = new MySqlConnection("Server=127.0.0.1;Port=3307;Database=pos;User ID=root;AutoEnlist=false"))
         {
             cxn.Open();
-            return new MySqlCommand(sql, cxn).ExecuteScalar();
+            MySqlCommand comando = new MySqlCommand(sql, cxn);
+            for (int i = 0; i < valores.Length; i++)
+            {
+                comando.Parameters.AddWithValue("@p" + i, valores[i]);
+            }
+            return comando.ExecuteScalar();
         }
+    }
+
+    // a password as the service stores it, through its own Base64Encode
+    static string Clave(string password)
+    {
+        return (string)typeof(Service).GetMethod("Base64Encode", BindingFlags.NonPublic | BindingFlags.Instance)
+                                      .Invoke(new Service(), new object[] { password });
     }
 
     static XElement Respuesta(string xml)
@@ -30,13 +42,13 @@ public class ServiceTests
         return XElement.Parse(xml).Element("Respuesta");
     }
 
-    // an article with the values from ARCHIVO on, and its base unit PZA at 10.00 (11.60 with taxes)
-    static string Articulo(string codigo, string descripcion, string valores)
+    // an article changed on the date given, with its base unit PZA at 10.00 (11.60 with taxes)
+    static void Articulo(string codigo, string descripcion, string archivo, int paquete, string fecha, string imagen)
     {
-        return "INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, DES2_ART, COD_IMP, IMP2_ART, ARCHIVO, ART_PAQ, FEC_ING, FEC_UCP, " +
-               "FEC_CAMBIO, COD_TIPO, ES_SERVICIO, IMGBIT_ART) VALUES ('" + codigo + "', '" + descripcion + "', '', 1, 0, " + valores + ");" +
-               "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA, IMPTO_IMP, COD_BARRAS) VALUES " +
-               "('" + codigo + "', 'PZA', 1, 10, 11.6, 0, '" + codigo + "01');";
+        Sql("INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, DES2_ART, COD_IMP, IMP2_ART, ARCHIVO, ART_PAQ, FEC_ING, FEC_UCP, FEC_CAMBIO, " +
+            "COD_TIPO, ES_SERVICIO, IMGBIT_ART) VALUES (@p0, @p1, '', 1, 0, @p2, @p3, @p4, @p4, @p4, 1, 0, @p5);" +
+            "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA, IMPTO_IMP, COD_BARRAS) VALUES (@p0, 'PZA', 1, 10, 11.6, 0, CONCAT(@p0, '01'));",
+            codigo, descripcion, archivo, paquete, fecha, imagen);
     }
 
     static string Linea(string codigo, string unidad, string cantidad, string precio, string folio)
@@ -64,14 +76,12 @@ public class ServiceTests
     [InlineData("LGSINV", "secreta", "1", "El usuario no es vendedor.")]
     public void Login(string usuario, string password, string tipo, string mensaje)
     {
-        string clave = (string)typeof(Service).GetMethod("Base64Encode", BindingFlags.NonPublic | BindingFlags.Instance)
-                                             .Invoke(new Service(), new object[] { "secreta" });
         Sql("DELETE FROM tblUsuarios WHERE COD_USU LIKE 'LG%'; DELETE FROM tblvendedores WHERE COD_USU LIKE 'LG%';" +
             "DELETE FROM tblStatUsuarios; INSERT INTO tblStatUsuarios VALUES (0, 'Activo'), (9, 'Bloqueado');" +
-            "INSERT INTO tblUsuarios (COD_USU, PASS1_USU, NOM_USU, ESTATUS, TIP_USU) VALUES ('LGADMIN', '" + clave + "', 'Admin', 0, 1), " +
-            "('LGVEND', '" + clave + "', 'Vendedor', 0, 2), ('LGBLOQ', '" + clave + "', 'Bloqueado', 9, 2), " +
-            "('LGCANC', '" + clave + "', 'Cancelado', 0, 2), ('LGSINV', '" + clave + "', 'Sin vendedor', 0, 2);" +
-            "INSERT INTO tblvendedores VALUES ('LGVEND', 1, 1), ('LGCANC', 1, 0), ('LGBLOQ', 1, 1);");
+            "INSERT INTO tblUsuarios (COD_USU, PASS1_USU, NOM_USU, ESTATUS, TIP_USU) VALUES ('LGADMIN', @p0, 'Admin', 0, 1), " +
+            "('LGVEND', @p0, 'Vendedor', 0, 2), ('LGBLOQ', @p0, 'Bloqueado', 9, 2), ('LGCANC', @p0, 'Cancelado', 0, 2), " +
+            "('LGSINV', @p0, 'Sin vendedor', 0, 2); INSERT INTO tblvendedores VALUES ('LGVEND', 1, 1), ('LGCANC', 1, 0), ('LGBLOQ', 1, 1);",
+            Clave("secreta"));
 
         XElement datos = XElement.Parse(servicio.Login(usuario, password, tipo));
 
@@ -83,10 +93,8 @@ public class ServiceTests
     [Fact]
     public void ListaVendedoresDecodesPasswords()
     {
-        string clave = (string)typeof(Service).GetMethod("Base64Encode", BindingFlags.NonPublic | BindingFlags.Instance)
-                                             .Invoke(new Service(), new object[] { "clave7" });
-        Sql("INSERT INTO tblUsuarios (COD_USU, PASS1_USU, NOM_USU, ESTATUS, TIP_USU) VALUES ('LVUNO', '" + clave + "', 'Uno', 0, 2), " +
-            "('LVBAJA', '" + clave + "', 'Baja', 9, 2); INSERT INTO tblvendedores VALUES ('LVUNO', 7, 1), ('LVBAJA', 7, 1);");
+        Sql("INSERT INTO tblUsuarios (COD_USU, PASS1_USU, NOM_USU, ESTATUS, TIP_USU) VALUES ('LVUNO', @p0, 'Uno', 0, 2), " +
+            "('LVBAJA', @p0, 'Baja', 9, 2); INSERT INTO tblvendedores VALUES ('LVUNO', 7, 1), ('LVBAJA', 7, 1);", Clave("clave7"));
 
         var usuarios = XElement.Parse(servicio.ListaVendedores(7)).Elements("Usuario").ToList();
 
@@ -97,8 +105,8 @@ public class ServiceTests
     [Fact]
     public void ArticuloByBarcodeCodeAndExtraCode()
     {
-        Sql(Articulo("AR1", "Refresco", "'', 0, '2026-01-10', '2026-01-10', '2026-01-10', 1, 0, NULL") +
-            "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA, IMPTO_IMP, COD_BARRAS) VALUES ('AR1', 'CJA', 12, 100, 116, 0, 'AR1CJA');" +
+        Articulo("AR1", "Refresco", "", 0, "2026-01-10", null);
+        Sql("INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA, IMPTO_IMP, COD_BARRAS) VALUES ('AR1', 'CJA', 12, 100, 116, 0, 'AR1CJA');" +
             "INSERT INTO tblCodArticuloExtra VALUES ('AR1', 'AR1EXTRA', 1);" +
             "INSERT INTO tblCatAlmacenes VALUES ('AV1', 'Venta', 1), ('AB1', 'Bodega', 2), ('AV2', 'Mostrador', 1);" +
             "INSERT INTO tblExiPorAlmacen (COD1_ART, COD_ALM, EXI_ALM) VALUES ('AR1', 'AV1', 30), ('AR1', 'AB1', 100), ('AR1', 'AV2', 6);");
@@ -121,11 +129,11 @@ public class ServiceTests
     {
         string archivo = Path.Combine(Path.GetTempPath(), "articulo-prueba.png");
         File.WriteAllBytes(archivo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
-        Sql(Articulo("IM1", "Con archivo", "'" + archivo + "', 0, NULL, NULL, NULL, 1, 0, NULL") +
-            Articulo("IM2", "Con imagen", "'', 0, NULL, NULL, NULL, 1, 0, 'aW1hZ2Vu'") +
-            Articulo("IM3", "Imagen vacia", "'', 0, NULL, NULL, NULL, 1, 0, ''") +
-            Articulo("IM4", "Sin imagen", "'', 0, NULL, NULL, NULL, 1, 0, NULL") +
-            "DELETE FROM tblEmpresa; INSERT INTO tblEmpresa (COD_EMPRESA, NOM_COM, IMGBIT_EMPRESA) VALUES (1, 'Tienda', 'ZW1wcmVzYQ==');");
+        Articulo("IM1", "Con archivo", archivo, 0, null, null);
+        Articulo("IM2", "Con imagen", "", 0, null, "aW1hZ2Vu");
+        Articulo("IM3", "Imagen vacia", "", 0, null, "");
+        Articulo("IM4", "Sin imagen", "", 0, null, null);
+        Sql("DELETE FROM tblEmpresa; INSERT INTO tblEmpresa (COD_EMPRESA, NOM_COM, IMGBIT_EMPRESA) VALUES (1, 'Tienda', 'ZW1wcmVzYQ==');");
         Func<string, string> imagen = codigo => (string)XElement.Parse(servicio.Articulo(codigo, "")).Element("Articulo").Attribute("Imagen");
 
         Assert.StartsWith("iVBORw0KGgo", imagen("IM1"));
@@ -172,8 +180,8 @@ public class ServiceTests
     [Fact]
     public void NotaVentaEnEsperaIsSavedWithDiscountAndTotal()
     {
-        Sql(Articulo("NE1", "Leche", "'', 0, NULL, NULL, NULL, 1, 0, NULL") +
-            "INSERT INTO tblCodArticuloExtra VALUES ('NE1', 'NE1EXTRA', 1); INSERT INTO tblRelArticuloBascula VALUES ('NE1', 'NE1EAN', '87001');" +
+        Articulo("NE1", "Leche", "", 0, null, null);
+        Sql("INSERT INTO tblCodArticuloExtra VALUES ('NE1', 'NE1EXTRA', 1); INSERT INTO tblRelArticuloBascula VALUES ('NE1', 'NE1EAN', '87001');" +
             "DELETE FROM tblImpuestos; INSERT INTO tblImpuestos VALUES (0, 0), (1, 16);");
         Assert.Equal("0", (string)Respuesta(servicio.ValidaFolioEnEspera("FNE1")).Attribute("Codigo"));
 
@@ -196,7 +204,8 @@ public class ServiceTests
     public void NotaVentaEnEsperaOfApplication63IsRefusedByTheLicenceServer()
     {
         string xml = "<DATOS><Aplicacion id=\"63\"/>" + Linea("NL1", "PZA", "1", "11.60", "FNL1") + "</DATOS>";
-        Sql(Articulo("NL1", "Pan", "'', 0, NULL, NULL, NULL, 1, 0, NULL") + "DELETE FROM tblservicioselec;");
+        Articulo("NL1", "Pan", "", 0, null, null);
+        Sql("DELETE FROM tblservicioselec;");
 
         Assert.Equal("No existe usuario definido.", (string)Respuesta(servicio.GuardaNotaVentaEnEspera(xml)).Attribute("Mensaje"));
 
@@ -252,10 +261,10 @@ public class ServiceTests
     [Fact]
     public void CatArticulosSinceADateWithEachFlag()
     {
-        Sql(Articulo("CA1", "Combo", "'', 1, '2029-01-10', '2029-01-10', '2029-01-10', 1, 0, NULL") +
-            Articulo("CA2", "Viejo", "'', 0, '2020-01-10', '2020-01-10', '2020-01-10', 1, 0, NULL") +
-            Articulo("CA3", "Receta vieja", "'', 1, '2020-01-10', '2020-01-10', '2020-01-10', 1, 0, NULL") +
-            "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA) VALUES ('CA1', 'CJA', 6, 60, 69.6);" +
+        Articulo("CA1", "Combo", "", 1, "2029-01-10", null);
+        Articulo("CA2", "Viejo", "", 0, "2020-01-10", null);
+        Articulo("CA3", "Receta vieja", "", 1, "2020-01-10", null);
+        Sql("INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA) VALUES ('CA1', 'CJA', 6, 60, 69.6);" +
             "DELETE FROM tblcatunidades; INSERT INTO tblcatunidades VALUES ('PZA', 0), ('CJA', 0);" +
             "INSERT INTO tblCodArticuloExtra VALUES ('CA1', 'CA1EXTRA', 1); INSERT INTO tblSegmentables VALUES ('CA1', 'PZA', 'S1');" +
             "INSERT INTO tblArtiProveedor (COD1_ART, COD_PROV, DIAS_ENTR) VALUES ('CA1', 'P1', 3);" +
@@ -286,10 +295,10 @@ public class ServiceTests
     [Fact]
     public void CatArticulosOfGivenGroups()
     {
-        Sql(Articulo("GR1", "En grupo", "'', 0, '2028-01-10', '2028-01-10', '2028-01-10', 1, 0, NULL") +
-            Articulo("GR2", "Grupo sin cambios", "'', 0, '2020-01-10', '2020-01-10', '2020-01-10', 1, 0, NULL") +
-            Articulo("GR3", "Sin grupo", "'', 0, '2028-01-10', '2028-01-10', '2028-01-10', 1, 0, NULL") +
-            "INSERT INTO tblGpoArticulos VALUES ('GR1', 'G81', 81), ('GR2', 'G82', 82);" +
+        Articulo("GR1", "En grupo", "", 0, "2028-01-10", null);
+        Articulo("GR2", "Grupo sin cambios", "", 0, "2020-01-10", null);
+        Articulo("GR3", "Sin grupo", "", 0, "2028-01-10", null);
+        Sql("INSERT INTO tblGpoArticulos VALUES ('GR1', 'G81', 81), ('GR2', 'G82', 82);" +
             "INSERT INTO tblAgrupacionArt VALUES ('G81', 'Bebidas'); INSERT INTO tblCatAgrupacionArt VALUES (81, 'Abarrotes', 0, 0, 0);");
         Func<string, string[]> codigos = grupos => XElement.Parse(servicio.CatArticulos("<DATOS><ARTICULO FECHA=\"2028-01-01\"/>" + grupos + "</DATOS>"))
             .Elements("Articulos").Select(a => (string)a.Element("Generales_de_Articulo").Attribute("codigo")).ToArray();
@@ -301,9 +310,9 @@ public class ServiceTests
     [Fact]
     public void CatalogoBasculaGivesScaleCodesAndPrices()
     {
-        Sql(Articulo("301", "Jamon", "'', 0, '2030-01-10', '2030-01-10', NULL, 1, 0, NULL") +
-            Articulo("7501234500001", "Queso", "'', 0, '2030-01-10', '2030-01-10', NULL, 1, 0, NULL") +
-            "DELETE FROM tblcatunidades; INSERT INTO tblcatunidades VALUES ('PZA', 0), ('CJA', 0); INSERT INTO tblprecvolum VALUES ('301', 'PZA', 5, 10.5);" +
+        Articulo("301", "Jamon", "", 0, "2030-01-10", null);
+        Articulo("7501234500001", "Queso", "", 0, "2030-01-10", null);
+        Sql("DELETE FROM tblcatunidades; INSERT INTO tblcatunidades VALUES ('PZA', 0), ('CJA', 0); INSERT INTO tblprecvolum VALUES ('301', 'PZA', 5, 10.5);" +
             "INSERT INTO tblCodArticuloExtra VALUES ('301', '2000301000001', 1), ('301', '2000301000002', 2);");
 
         XElement catalogo = XElement.Parse(servicio.CatalogoBascula("<DATOS><ARTICULO FECHA=\"2030-01-01\"/></DATOS>"));
@@ -325,10 +334,10 @@ public class ServiceTests
     [Fact]
     public void CatalogoBasculaNumbersNewCodesAfterTheLastOnesOnce()
     {
-        Sql(Articulo("302", "Salami", "'', 0, '2031-01-10', '2031-01-10', NULL, 1, 0, NULL") +
-            Articulo("SB1", "Pan", "'', 0, '2031-01-10', '2031-01-10', NULL, 1, 0, NULL") +
-            Articulo("SB2", "Bolillo", "'', 0, '2031-01-10', '2031-01-10', NULL, 1, 0, NULL") +
-            "INSERT INTO tblCodArticuloExtra VALUES ('302', '2000302000001', 1), ('SB1', '99517', 4), ('SB2', 'SB2EXTRA', 3);" +
+        Articulo("302", "Salami", "", 0, "2031-01-10", null);
+        Articulo("SB1", "Pan", "", 0, "2031-01-10", null);
+        Articulo("SB2", "Bolillo", "", 0, "2031-01-10", null);
+        Sql("INSERT INTO tblCodArticuloExtra VALUES ('302', '2000302000001', 1), ('SB1', '99517', 4), ('SB2', 'SB2EXTRA', 3);" +
             "INSERT INTO tblRelArticuloBascula VALUES ('OTRO', '2000999000001', '88412');");
         string xml = "<DATOS><ARTICULO FECHA=\"2031-01-01\"/></DATOS>";
 
@@ -354,3 +363,4 @@ public class ServiceTests
         Assert.StartsWith("{\"Codigo\":\"2\",\"Mensaje\":\"Unexpected character", servicio.EnvioDeAlerta("no es json"));
     }
 }
+
