@@ -18,7 +18,7 @@ public class Service : IService
     internal static string idAPP = "";
     internal static string fechaVigencia = "";
     internal static string estatus = "";    
-    internal static bool bandera = false;
+    private static readonly object candado = new object();
     private static DateTime hora;
 
 
@@ -99,183 +99,144 @@ public class Service : IService
     public string Articulo(string articulo, string almacen)
     {
         ///Validación Concurrencia
-        if(bandera==false)
+        lock (candado)
         {
-            bandera = true;
-        }
-        else
-        {
-            do
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-MX", false);
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-MX", false);
+
+            clsBaseDatos bd = new clsBaseDatos();
+
+
+            string queryBD = "";
+            string queryArticulo = "";
+            string precioMasIva = "";
+            string Mensaje = "";
+            XmlDocument Precio = new XmlDocument();
+
+            DataTable tabla = new DataTable();
+            DataTable conxCodigoBarra = new DataTable();
+
+            try
             {
-            }
-            while (bandera);
-            bandera = true;
-
-        }
-
-        Thread.CurrentThread.CurrentCulture = new CultureInfo("es-MX", false);
-        Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-MX", false);
-
-        clsBaseDatos bd = new clsBaseDatos();
-
-
-        string queryBD = "";
-        string queryArticulo = "";
-        string precioMasIva = "";
-        string Mensaje = "";
-        XmlDocument Precio = new XmlDocument();
-
-        DataTable tabla = new DataTable();
-        DataTable conxCodigoBarra = new DataTable();
-
-        try
-        {
-            conxCodigoBarra = bd.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '" + TextoSql(articulo) + "'");
-            if (conxCodigoBarra.Rows.Count > 0)
-            {
-                queryArticulo = conxCodigoBarra.Rows[0]["COD1_ART"].ToString();
-                tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
-            }
-            else
-            {
-                tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + TextoSql(articulo) + "'");
-                if (tabla.Rows.Count == 0)
+                conxCodigoBarra = bd.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '" + TextoSql(articulo) + "'");
+                if (conxCodigoBarra.Rows.Count > 0)
                 {
-                    queryArticulo = bd.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = '" + TextoSql(articulo) + "';");
-                    if (queryArticulo.Length > 0)
+                    queryArticulo = conxCodigoBarra.Rows[0]["COD1_ART"].ToString();
+                    tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
+                }
+                else
+                {
+                    tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + TextoSql(articulo) + "'");
+                    if (tabla.Rows.Count == 0)
                     {
-                        tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
+                        queryArticulo = bd.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = '" + TextoSql(articulo) + "';");
+                        if (queryArticulo.Length > 0)
+                        {
+                            tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
+                        }
                     }
                 }
             }
-        }
-        catch (Exception ex)
-        {
-            Mensaje = ex.Message;
-        }
-        finally
-        {
-
-            if (tabla.Rows.Count > 0)
+            catch (Exception ex)
             {
-                DevuelvePrecios DP = new DevuelvePrecios();
-                decimal cantidad;
-                DataTable trae;
-                string precio = "";
-                
+                Mensaje = ex.Message;
+            }
+            finally
+            {
 
-                Precio.LoadXml("<DATOS><Mensaje msn=\"" + Mensaje + "\"/></DATOS>");
-                
-                foreach (DataRow row in tabla.Rows)
+                if (tabla.Rows.Count > 0)
                 {
+                    DevuelvePrecios DP = new DevuelvePrecios();
+                    decimal cantidad;
+                    DataTable trae;
+                    string precio = "";
+                
 
-                    XmlElement xArticulo = Precio.CreateElement("Articulo");                                                          
+                    Precio.LoadXml("<DATOS><Mensaje msn=\"" + Mensaje + "\"/></DATOS>");
+                
+                    foreach (DataRow row in tabla.Rows)
+                    {
+
+                        XmlElement xArticulo = Precio.CreateElement("Articulo");                                                          
                    
-                    cantidad = new decimal(1);
-                    if (conxCodigoBarra.Rows.Count > 0)
-                    {
-                        DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                               conxCodigoBarra.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
-
-                        xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
-                        xArticulo.SetAttribute("Unidad", conxCodigoBarra.Rows[0]["COD_UND"].ToString());
-                        xArticulo.SetAttribute("PrecioArt", DP.PrecioSinImpuestos.ToString());
-                        xArticulo.SetAttribute("PrecioNormal", DP.PrecioAntesDeOferta.ToString());
-                        cantidad = Convert.ToDecimal("0" + conxCodigoBarra.Rows[0]["EQV_UND"].ToString());
-
-                        precioMasIva = "1 Precio " + DP.PrecioConImpuestos.ToString() + Environment.NewLine +
-                                          "  PrecioArt " + DP.PrecioSinImpuestos.ToString() + Environment.NewLine +
-                                          "  PrecioNormal " + DP.PrecioAntesDeOferta.ToString() + Environment.NewLine;
-                    }
-                    else
-                    {
-                        queryBD = "SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND EQV_UND=1;";
-                        trae = bd.datatableBD(queryBD);
-                        DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                               trae.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
-
-                        xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
-                        xArticulo.SetAttribute("Unidad", trae.Rows[0]["COD_UND"].ToString());
-                        xArticulo.SetAttribute("PrecioArt", DP.PrecioSinImpuestos.ToString());
-                        xArticulo.SetAttribute("PrecioNormal", DP.PrecioAntesDeOferta.ToString());
-                        cantidad = Convert.ToDecimal("0" + trae.Rows[0]["EQV_UND"].ToString());
-
-                        precioMasIva = "2 Precio " + DP.PrecioConImpuestos.ToString() + Environment.NewLine +
-                                          "  PrecioArt " + DP.PrecioSinImpuestos.ToString() + Environment.NewLine +
-                                          "  PrecioNormal " + DP.PrecioAntesDeOferta.ToString() + Environment.NewLine;
-                    }
-                                                     
-                    queryBD = "";
-                    
-                    if (almacen.Length > 0)
-                    {
-                        queryBD = "SELECT EXI_ALM FROM tblExiPorAlmacen WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND COD_ALM = '" + TextoSql(almacen) + "';";
-                    }
-                    else
-                    {
-                        queryBD = "SELECT  SUM(EXI_ALM) FROM tblExiPorAlmacen as a INNER JOIN tblcatalmacenes as b ON a.COD_ALM = b.COD_ALM WHERE b.COD_TIP=1 AND a.COD1_ART = '" + row["COD1_ART"].ToString() + "';";
-                    }
-                    string ex = bd.stringValor(queryBD);
-                    decimal exis = Convert.ToDecimal((ex.Length==0) ? "0" : ex);
-                    exis = exis / cantidad;
-                    xArticulo.SetAttribute("Existencia", exis > 0 ? Math.Round(exis, 3).ToString() : "--");
-                                        
-                    xArticulo.SetAttribute("Codigo", row["COD1_ART"].ToString());
-                    xArticulo.SetAttribute("Descripcion", row["DES1_ART"].ToString());
-                    //validacion de la ruta de la imagen del artculo y empresa sino le asigan uno defaule.
-                    try
-                    {
-                        if (row["ARCHIVO"].ToString().Length > 0)
+                        cantidad = new decimal(1);
+                        if (conxCodigoBarra.Rows.Count > 0)
                         {
-                            Image imagen;
-                            byte[] imgByte;
+                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
+                                   conxCodigoBarra.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
 
-                            imagen = Image.FromFile(row["ARCHIVO"].ToString());
-                            imgByte = this.ConverterDemo(imagen);
-                            if (Convert.ToBase64String(imgByte) != "System.Byte[]")
-                            {
-                                xArticulo.SetAttribute("Imagen", Convert.ToBase64String(imgByte));
-                            }
-                            else
-                            {
-                                xArticulo.SetAttribute("Imagen", imgDefaule);
-                            }
+                            xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
+                            xArticulo.SetAttribute("Unidad", conxCodigoBarra.Rows[0]["COD_UND"].ToString());
+                            xArticulo.SetAttribute("PrecioArt", DP.PrecioSinImpuestos.ToString());
+                            xArticulo.SetAttribute("PrecioNormal", DP.PrecioAntesDeOferta.ToString());
+                            cantidad = Convert.ToDecimal("0" + conxCodigoBarra.Rows[0]["EQV_UND"].ToString());
+
+                            precioMasIva = "1 Precio " + DP.PrecioConImpuestos.ToString() + Environment.NewLine +
+                                              "  PrecioArt " + DP.PrecioSinImpuestos.ToString() + Environment.NewLine +
+                                              "  PrecioNormal " + DP.PrecioAntesDeOferta.ToString() + Environment.NewLine;
                         }
                         else
                         {
-                            if (row["IMGBIT_ART"].ToString().Length > 0)
+                            queryBD = "SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND EQV_UND=1;";
+                            trae = bd.datatableBD(queryBD);
+                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
+                                   trae.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
+
+                            xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
+                            xArticulo.SetAttribute("Unidad", trae.Rows[0]["COD_UND"].ToString());
+                            xArticulo.SetAttribute("PrecioArt", DP.PrecioSinImpuestos.ToString());
+                            xArticulo.SetAttribute("PrecioNormal", DP.PrecioAntesDeOferta.ToString());
+                            cantidad = Convert.ToDecimal("0" + trae.Rows[0]["EQV_UND"].ToString());
+
+                            precioMasIva = "2 Precio " + DP.PrecioConImpuestos.ToString() + Environment.NewLine +
+                                              "  PrecioArt " + DP.PrecioSinImpuestos.ToString() + Environment.NewLine +
+                                              "  PrecioNormal " + DP.PrecioAntesDeOferta.ToString() + Environment.NewLine;
+                        }
+                                                     
+                        queryBD = "";
+                    
+                        if (almacen.Length > 0)
+                        {
+                            queryBD = "SELECT EXI_ALM FROM tblExiPorAlmacen WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND COD_ALM = '" + TextoSql(almacen) + "';";
+                        }
+                        else
+                        {
+                            queryBD = "SELECT  SUM(EXI_ALM) FROM tblExiPorAlmacen as a INNER JOIN tblcatalmacenes as b ON a.COD_ALM = b.COD_ALM WHERE b.COD_TIP=1 AND a.COD1_ART = '" + row["COD1_ART"].ToString() + "';";
+                        }
+                        string ex = bd.stringValor(queryBD);
+                        decimal exis = Convert.ToDecimal((ex.Length==0) ? "0" : ex);
+                        exis = exis / cantidad;
+                        xArticulo.SetAttribute("Existencia", exis > 0 ? Math.Round(exis, 3).ToString() : "--");
+                                        
+                        xArticulo.SetAttribute("Codigo", row["COD1_ART"].ToString());
+                        xArticulo.SetAttribute("Descripcion", row["DES1_ART"].ToString());
+                        //validacion de la ruta de la imagen del artculo y empresa sino le asigan uno defaule.
+                        try
+                        {
+                            if (row["ARCHIVO"].ToString().Length > 0)
                             {
-                                if (clsBaseDatos.tipo == "MySQL")
+                                Image imagen;
+                                byte[] imgByte;
+
+                                imagen = Image.FromFile(row["ARCHIVO"].ToString());
+                                imgByte = this.ConverterDemo(imagen);
+                                imagen.Dispose();
+                                if (Convert.ToBase64String(imgByte) != "System.Byte[]")
                                 {
-                                    queryBD = "SELECT CAST( IMGBIT_ART AS CHAR(1000000) CHARACTER SET utf8) FROM tblCatArticulos WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "';";
-                                    string imagenComoTexto = bd.stringValor(queryBD);
-                                    if (imagenComoTexto.Length > 0 && imagenComoTexto != "System.Byte[]")
-                                    {
-                                        xArticulo.SetAttribute("Imagen", imagenComoTexto);
-                                    }
-                                    else
-                                    {
-                                        queryBD = "SELECT CAST(IMGBIT_EMPRESA AS CHAR(1000000) CHARACTER SET utf8) FROM tblempresa WHERE COD_EMPRESA=1;";
-                                        imagenComoTexto = bd.stringValor(queryBD);
-                                        if (imagenComoTexto.Length > 0 && imagenComoTexto != "System.Byte[]")
-                                        {
-                                            xArticulo.SetAttribute("Imagen", imagenComoTexto);
-                                        }
-                                        else
-                                        {
-                                            xArticulo.SetAttribute("Imagen", imgDefaule);
-                                        }
-                                    }
+                                    xArticulo.SetAttribute("Imagen", Convert.ToBase64String(imgByte));
                                 }
                                 else
                                 {
-                                    if (row["IMGBIT_ART"].ToString() != "System.Byte[]")
+                                    xArticulo.SetAttribute("Imagen", imgDefaule);
+                                }
+                            }
+                            else
+                            {
+                                if (row["IMGBIT_ART"].ToString().Length > 0)
+                                {
+                                    if (clsBaseDatos.tipo == "MySQL")
                                     {
-                                        xArticulo.SetAttribute("Imagen", row["IMGBIT_ART"].ToString());
-                                    }
-                                    else
-                                    {
-                                        queryBD = "SELECT IMGBIT_EMPRESA FROM tblempresa WHERE COD_EMPRESA=1;";
+                                        queryBD = "SELECT CAST( IMGBIT_ART AS CHAR(1000000) CHARACTER SET utf8) FROM tblCatArticulos WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "';";
                                         string imagenComoTexto = bd.stringValor(queryBD);
                                         if (imagenComoTexto.Length > 0 && imagenComoTexto != "System.Byte[]")
                                         {
@@ -283,36 +244,64 @@ public class Service : IService
                                         }
                                         else
                                         {
-                                            xArticulo.SetAttribute("Imagen", imgDefaule);
+                                            queryBD = "SELECT CAST(IMGBIT_EMPRESA AS CHAR(1000000) CHARACTER SET utf8) FROM tblempresa WHERE COD_EMPRESA=1;";
+                                            imagenComoTexto = bd.stringValor(queryBD);
+                                            if (imagenComoTexto.Length > 0 && imagenComoTexto != "System.Byte[]")
+                                            {
+                                                xArticulo.SetAttribute("Imagen", imagenComoTexto);
+                                            }
+                                            else
+                                            {
+                                                xArticulo.SetAttribute("Imagen", imgDefaule);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        if (row["IMGBIT_ART"].ToString() != "System.Byte[]")
+                                        {
+                                            xArticulo.SetAttribute("Imagen", row["IMGBIT_ART"].ToString());
+                                        }
+                                        else
+                                        {
+                                            queryBD = "SELECT IMGBIT_EMPRESA FROM tblempresa WHERE COD_EMPRESA=1;";
+                                            string imagenComoTexto = bd.stringValor(queryBD);
+                                            if (imagenComoTexto.Length > 0 && imagenComoTexto != "System.Byte[]")
+                                            {
+                                                xArticulo.SetAttribute("Imagen", imagenComoTexto);
+                                            }
+                                            else
+                                            {
+                                                xArticulo.SetAttribute("Imagen", imgDefaule);
+                                            }
                                         }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                xArticulo.SetAttribute("Imagen", imgDefaule);
+                                else
+                                {
+                                    xArticulo.SetAttribute("Imagen", imgDefaule);
+                                }
                             }
                         }
-                    }
-                    catch (Exception ex1)
-                    {
-                        xArticulo.SetAttribute("Imagen", imgDefaule);
-                    }
+                        catch (Exception ex1)
+                        {
+                            xArticulo.SetAttribute("Imagen", imgDefaule);
+                        }
 
-                    Precio.DocumentElement.AppendChild(xArticulo);
+                        Precio.DocumentElement.AppendChild(xArticulo);
+                    }
+                }
+                else
+                {
+                    Mensaje = "No existe el artículo";
+                    Precio.LoadXml("<DATOS><Mensaje msn=\"" + Mensaje + "\"/></DATOS>");
                 }
             }
-            else
-            {
-                Mensaje = "No existe el artículo";
-                Precio.LoadXml("<DATOS><Mensaje msn=\"" + Mensaje + "\"/></DATOS>");
-            }
-        }
 
-        escribe(1, "Articulo= " + articulo + " Almacen= " + almacen);
-        escribe(2, precioMasIva + Environment.NewLine + Environment.NewLine + Precio.InnerXml);
-        Service.bandera = false;
-        return Precio.InnerXml;
+            escribe(1, "Articulo= " + articulo + " Almacen= " + almacen);
+            escribe(2, precioMasIva + Environment.NewLine + Environment.NewLine + Precio.InnerXml);
+            return Precio.InnerXml;
+        }
     }
 
     byte[] ConverterDemo(Image x)
@@ -624,12 +613,17 @@ public class Service : IService
                         
                         tabla= bd.datatableBD(kri);
                         
+                        desART = "";
+                        imp2 = "";
+                        imp1 = "";
                         foreach (DataRow item in datos.Rows)
                         {
                             desART = item["DES1_ART"].ToString();
                             imp2= bd.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + item["IMP2_ART"].ToString());
                             imp1 = bd.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + item["COD_IMP"].ToString());
                         }
+                        iart = 0;
+                        impto = "";
                         foreach (DataRow item in tabla.Rows)
                         {
                             iart = Convert.ToDecimal(item["PRE_IVA"].ToString());
@@ -660,13 +654,17 @@ public class Service : IService
                                 "CAJA_ORIGEN, IMP0_ART) values ("
                                 + NumeroSql(nocaja) + ", " + NumeroSql(canART) + ", '" + TextoSql(cod1ART) + "', '" + TextoSql(desART) + "', " + NumeroSql(preART) + ", "
                                 + NumeroSql(preLista) + ", '" + TextoSql(unidad) + "', " + imp2 + ", '" + TextoSql(caja) + "', '" + TextoSql(almacen) + "', " + descuento + ", "
-                                + entero + ", 0, '', " + imp1 + ", " + "0, 'PUBLIC', '" + TextoSql(folio) + "', '" + fecha + "', " + "0, " + "-1, " + "0, " + impto + ", '', " + "'', '', "
+                                + entero + ", 0, '', " + imp1 + ", " + "0, 'PUBLIC', '" + TextoSql(folio) + "', '" + fecha + "', " + "0, " + "-1, " + "0, " + NumeroSql(impto) + ", '', " + "'', '', "
                                 + "0, 0, 0);";
 
                         valor = bd.ejecuta(query);
 
                         if (!valor)
+                        {
                             Mensaje = bd.mensaje;
+                            bd.ejecuta("DELETE FROM tblVentaEnEspera WHERE CAJA_FOLIO = @p0 AND FECHA_VEN = @p1;", folio, fecha);
+                            break;
+                        }
                     }
                 }
             }
@@ -1164,6 +1162,7 @@ public class Service : IService
         string FechaUltimaActualizacion = "";
         string query = "";
         string Grupos = "";
+        List<object> codigosGrupo = new List<object>();
         bool paquetes = false;
         bool receta = false;
         bool unidades = false;
@@ -1194,7 +1193,8 @@ public class Service : IService
                 }
                 if (reader.Name == "ARTAGRUPACION" && reader.NodeType == XmlNodeType.Element)
                 {
-                    Grupos = Grupos + reader.GetAttribute("COD_AGR") + ",";
+                    Grupos = Grupos + "@p" + codigosGrupo.Count + ",";
+                    codigosGrupo.Add(reader.GetAttribute("COD_AGR"));
 
                 }
             }
@@ -1203,7 +1203,7 @@ public class Service : IService
 
             if (Grupos.Length > 0)
             {
-                articulos = bd.datatableBD("SELECT DISTINCT(COD1_ART) FROM tblGpoArticulos WHERE COD_AGR IN (" + Grupos.Substring(0, Grupos.Length - 1) + ")  order by COD1_ART;");
+                articulos = bd.datatableBD("SELECT DISTINCT(COD1_ART) FROM tblGpoArticulos WHERE COD_AGR IN (" + Grupos.Substring(0, Grupos.Length - 1) + ")  order by COD1_ART;", codigosGrupo.ToArray());
             }
             {
                 if (receta == false)
@@ -1214,7 +1214,7 @@ public class Service : IService
                     }
                     else
                     {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "'";
+                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "')";
                     }
                 }
                 else
@@ -1225,7 +1225,7 @@ public class Service : IService
                     }
                     else
                     {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0 ";
+                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0)";
                     }
                 }
             }
@@ -1565,7 +1565,7 @@ public class Service : IService
                 //SEGMENTABLE
                 if (segmentables)
                 {
-                    DataTable tablaSegmento = bd.datatableBD("SELECT COD_ART, COD_UND, COD_SEG   FROM tblSegmentables");
+                    DataTable tablaSegmento = bd.datatableBD("SELECT COD_ART, COD_UND, COD_SEG   FROM tblSegmentables WHERE COD_ART = @p0", row["COD1_ART"].ToString());
 
                     foreach (DataRow rowSeg in tablaSegmento.Rows)
                     {

@@ -28,20 +28,28 @@ public class clsBaseDatos
         }
     }
 
-    private static DbCommand comando(DbConnection cxn, string sql)
+    /// <summary>Un comando abierto con el SQL dado; sus valores van como parámetros @p0, @p1...</summary>
+    private static DbCommand comando(DbConnection cxn, string sql, params object[] valores)
     {
         cxn.Open();
         DbCommand comando = cxn.CreateCommand();
         comando.CommandText = sql;
+        for (int i = 0; i < valores.Length; i++)
+        {
+            DbParameter parametro = comando.CreateParameter();
+            parametro.ParameterName = "@p" + i;
+            parametro.Value = valores[i];
+            comando.Parameters.Add(parametro);
+        }
         return comando;
     }
 
-    public DataTable datatableBD(string sql)
+    public DataTable datatableBD(string sql, params object[] valores)
     {
         DataTable tabla = new DataTable();
         using (DbConnection cxn = cxnBD)
         {
-            tabla.Load(comando(cxn, sql).ExecuteReader());
+            tabla.Load(comando(cxn, sql, valores).ExecuteReader());
         }
         return tabla;
     }
@@ -54,13 +62,13 @@ public class clsBaseDatos
         }
     }
 
-    public bool ejecuta(string sql)
+    public bool ejecuta(string sql, params object[] valores)
     {
         try
         {
             using (DbConnection cxn = cxnBD)
             {
-                comando(cxn, sql).ExecuteNonQuery();
+                comando(cxn, sql, valores).ExecuteNonQuery();
             }
             mensaje = "";
             return true;

@@ -125,6 +125,17 @@ public class ServiceTests
     }
 
     [Fact]
+    public void ArticuloAnswersAfterAnArticleWithoutBaseUnitFails()
+    {
+        Articulo("AU1", "Normal", "", 0, null, null);
+        Sql("INSERT INTO tblCatArticulos (COD1_ART, DES1_ART, ARCHIVO) VALUES ('AU2', 'Sin unidad base', '');" +
+            "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA) VALUES ('AU2', 'CJA', 12, 100, 116);");
+
+        Assert.Throws<FaultException>(() => servicio.Articulo("AU2", ""));
+        Assert.Equal("AU1", (string)XElement.Parse(servicio.Articulo("AU1", "")).Element("Articulo").Attribute("Codigo"));
+    }
+
+    [Fact]
     public void ArticuloImageFromFileBlobCompanyOrDefault()
     {
         string archivo = Path.Combine(Path.GetTempPath(), "articulo-prueba.png");
@@ -186,11 +197,11 @@ public class ServiceTests
         Assert.Equal("0", (string)Respuesta(servicio.ValidaFolioEnEspera("FNE1")).Attribute("Codigo"));
 
         XElement respuesta = Respuesta(servicio.GuardaNotaVentaEnEspera("<DATOS>" + Linea("NE1", "PZA", "2", "10.44", "FNE1") +
-            Linea("NE1EXTRA", "PZA", "1", "11.60", "FNE1") + Linea("87001", "PZA", "1", "12.00", "FNE1") + "</DATOS>"));
+            Linea("NE1EXTRA", "PZA", "1", "11.60", "FNE1") + Linea("87001", "PZA", "1", "12.00", "FNE1") + Linea("NE1", "KG", "1", "10.44", "FNE1") + "</DATOS>"));
 
         Assert.Equal("0", (string)respuesta.Attribute("Codigo"));
         Assert.Equal("Venta guardada.", (string)respuesta.Attribute("Mensaje"));
-        Assert.Equal("NE1,20.88,10.00,44.48|NE1,12.00,0.00,44.48|NE1,11.60,0.00,44.48", Sql(
+        Assert.Equal("NE1,20.88,10.00,54.92|NE1,12.00,0.00,54.92|NE1,11.60,0.00,54.92|NE1,10.44,0.00,54.92", Sql(
             "SELECT GROUP_CONCAT(CONCAT_WS(',', COD1_ART, ROUND(IMPORTE, 2), ROUND(POR_DES, 2), ROUND(IMPORTE_VEN, 2)) " +
             "ORDER BY IMPORTE DESC SEPARATOR '|') FROM tblVentaEnEspera WHERE CAJA_FOLIO = 'FNE1'"));
         Assert.Equal("16.0000", Sql("SELECT MAX(IMP1_ART) FROM tblVentaEnEspera WHERE CAJA_FOLIO = 'FNE1'").ToString());
@@ -198,6 +209,19 @@ public class ServiceTests
         respuesta = Respuesta(servicio.ValidaFolioEnEspera("FNE1"));
         Assert.Equal("1", (string)respuesta.Attribute("Codigo"));
         Assert.Equal("Código ya utilizado.", (string)respuesta.Attribute("Mensaje"));
+    }
+
+    [Fact]
+    public void NotaVentaEnEsperaWithALineThatFailsIsNotSaved()
+    {
+        Articulo("NF1", "Leche", "", 0, null, null);
+
+        XElement respuesta = Respuesta(servicio.GuardaNotaVentaEnEspera("<DATOS>" + Linea("NF1", "PZA", "1", "11.60", "FNF1") +
+            Linea("NFNADA", "PZA", "1", "11.60", "FNF1") + Linea("NF1", "PZA", "1", "11.60", "FNF1") + "</DATOS>"));
+
+        Assert.Equal("1", (string)respuesta.Attribute("Codigo"));
+        Assert.NotEqual("Venta guardada.", (string)respuesta.Attribute("Mensaje"));
+        Assert.Equal(0L, Sql("SELECT COUNT(*) FROM tblVentaEnEspera WHERE CAJA_FOLIO = 'FNF1'"));
     }
 
     [Fact]
@@ -264,7 +288,9 @@ public class ServiceTests
         Articulo("CA1", "Combo", "", 1, "2029-01-10", null);
         Articulo("CA2", "Viejo", "", 0, "2020-01-10", null);
         Articulo("CA3", "Receta vieja", "", 1, "2020-01-10", null);
-        Sql("INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA) VALUES ('CA1', 'CJA', 6, 60, 69.6);" +
+        Articulo("CA4", "Servicio", "", 0, "2029-01-10", null);
+        Sql("UPDATE tblCatArticulos SET COD_TIPO = 2 WHERE COD1_ART = 'CA4';" +
+            "INSERT INTO tblUndCosPreArt (COD1_ART, COD_UND, EQV_UND, PRE_UND, PRE_IVA) VALUES ('CA1', 'CJA', 6, 60, 69.6);" +
             "DELETE FROM tblcatunidades; INSERT INTO tblcatunidades VALUES ('PZA', 0), ('CJA', 0);" +
             "INSERT INTO tblCodArticuloExtra VALUES ('CA1', 'CA1EXTRA', 1); INSERT INTO tblSegmentables VALUES ('CA1', 'PZA', 'S1');" +
             "INSERT INTO tblArtiProveedor (COD1_ART, COD_PROV, DIAS_ENTR) VALUES ('CA1', 'P1', 3);" +
@@ -284,7 +310,7 @@ public class ServiceTests
         Assert.Null(articulo.Element("Segmento"));
 
         articulos = catalogo("TPAQUETE=\"1\" UNDBASE=\"1\" SEGMENTABLE=\"1\"");
-        Assert.Equal(new[] { "CA1", "CA3" }, articulos.Select(a => (string)a.Element("Generales_de_Articulo").Attribute("codigo")));
+        Assert.Equal(new[] { "CA1", "CA3", "CA4" }, articulos.Select(a => (string)a.Element("Generales_de_Articulo").Attribute("codigo")));
         articulo = articulos[0];
         Assert.Equal(new[] { "N" }, articulo.Elements("Unidades_Articulo").Select(u => (string)u.Attribute("precioimp_unidad")));
         Assert.Contains(articulo.Elements("Segmento"), e => (string)e.Attribute("codigo_segmento") == "S1");
