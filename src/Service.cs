@@ -227,7 +227,7 @@ public class Service : IService
                                 }
                                 else
                                 {
-                                    xArticulo.SetAttribute("Imagen", imgDefaule);
+                                    xArticulo.SetAttribute("Imagen", imgDefault);
                                 }
                             }
                             else
@@ -252,7 +252,7 @@ public class Service : IService
                                             }
                                             else
                                             {
-                                                xArticulo.SetAttribute("Imagen", imgDefaule);
+                                                xArticulo.SetAttribute("Imagen", imgDefault);
                                             }
                                         }
                                     }
@@ -272,20 +272,20 @@ public class Service : IService
                                             }
                                             else
                                             {
-                                                xArticulo.SetAttribute("Imagen", imgDefaule);
+                                                xArticulo.SetAttribute("Imagen", imgDefault);
                                             }
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    xArticulo.SetAttribute("Imagen", imgDefaule);
+                                    xArticulo.SetAttribute("Imagen", imgDefault);
                                 }
                             }
                         }
                         catch (Exception ex1)
                         {
-                            xArticulo.SetAttribute("Imagen", imgDefaule);
+                            xArticulo.SetAttribute("Imagen", imgDefault);
                         }
 
                         Precio.DocumentElement.AppendChild(xArticulo);
@@ -2111,7 +2111,7 @@ public class Service : IService
         string query = "";
         string valor = "";
         string caja = "";
-        string UlimoSurtido ="";
+        string UltimoSurtido ="";
         List<clsAlertas> listaValores = new List<clsAlertas>();
         clsLista listango = new clsLista();
 
@@ -2133,14 +2133,14 @@ public class Service : IService
 
             if(temporal.Rows.Count>0)
             {
-                UlimoSurtido = temporal.Rows[0]["FEC_MOV"].ToString() + " " + temporal.Rows[0]["HORA_MOV"].ToString();
+                UltimoSurtido = temporal.Rows[0]["FEC_MOV"].ToString() + " " + temporal.Rows[0]["HORA_MOV"].ToString();
             }
             else
             {
-                UlimoSurtido= "1900-01-01 00:00:01";
+                UltimoSurtido= "1900-01-01 00:00:01";
             }
 
-            query = "INSERT INTO tblAlertasPOS (ESTATUS, COD_CAJ, DES_CAJ, FEC_ALERTA, ULT_SURTIDO, NOM_UBI, UBI_ALERTA, COD_ALM) VALUES ('NO ATENDIDA'," + NumeroSql(datos.Caja) + ",'" + TextoSql(caja) + "','" + TextoSql(datos.Fecha) + " " + TextoSql(datos.Hora) + "','" + UlimoSurtido + "','" + TextoSql(datos.Nombre_Ubicacion) + "','" + TextoSql(datos.Ubicacion) + "','" + TextoSql(datos.Almacen) + "')";
+            query = "INSERT INTO tblAlertasPOS (ESTATUS, COD_CAJ, DES_CAJ, FEC_ALERTA, ULT_SURTIDO, NOM_UBI, UBI_ALERTA, COD_ALM) VALUES ('NO ATENDIDA'," + NumeroSql(datos.Caja) + ",'" + TextoSql(caja) + "','" + TextoSql(datos.Fecha) + " " + TextoSql(datos.Hora) + "','" + UltimoSurtido + "','" + TextoSql(datos.Nombre_Ubicacion) + "','" + TextoSql(datos.Ubicacion) + "','" + TextoSql(datos.Almacen) + "')";
             File.WriteAllText(@"C:\temp\Alertas2.txt",query);
             if (!bd.ejecuta(query))
             {
@@ -2183,6 +2183,6 @@ public class Service : IService
         return composite;
     }
 
-    private string imgDefaule = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR42mP4//8/AAX+Av4zEpUUAAAAAElFTkSuQmCC";
+    private string imgDefault = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR42mP4//8/AAX+Av4zEpUUAAAAAElFTkSuQmCC";
     private static string archivo="";
 }
