@@ -108,7 +108,7 @@ public class Service : IService
 
 
             string queryBD = "";
-            string queryArticulo = "";
+            string codigoArticulo = "";
             string precioMasIva = "";
             string Mensaje = "";
             XmlDocument Precio = new XmlDocument();
@@ -121,18 +121,18 @@ public class Service : IService
                 conxCodigoBarra = bd.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '" + TextoSql(articulo) + "'");
                 if (conxCodigoBarra.Rows.Count > 0)
                 {
-                    queryArticulo = conxCodigoBarra.Rows[0]["COD1_ART"].ToString();
-                    tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
+                    codigoArticulo = conxCodigoBarra.Rows[0]["COD1_ART"].ToString();
+                    tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + codigoArticulo + "'");
                 }
                 else
                 {
                     tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + TextoSql(articulo) + "'");
                     if (tabla.Rows.Count == 0)
                     {
-                        queryArticulo = bd.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = '" + TextoSql(articulo) + "';");
-                        if (queryArticulo.Length > 0)
+                        codigoArticulo = bd.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = '" + TextoSql(articulo) + "';");
+                        if (codigoArticulo.Length > 0)
                         {
-                            tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + queryArticulo + "'");
+                            tabla = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + codigoArticulo + "'");
                         }
                     }
                 }
@@ -148,7 +148,7 @@ public class Service : IService
                 {
                     DevuelvePrecios DP = new DevuelvePrecios();
                     decimal cantidad;
-                    DataTable trae;
+                    DataTable unidadBase;
                     string precio = "";
                 
 
@@ -178,15 +178,15 @@ public class Service : IService
                         else
                         {
                             queryBD = "SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND EQV_UND=1;";
-                            trae = bd.datatableBD(queryBD);
+                            unidadBase = bd.datatableBD(queryBD);
                             DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                                   trae.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
+                                   unidadBase.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
 
                             xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
-                            xArticulo.SetAttribute("Unidad", trae.Rows[0]["COD_UND"].ToString());
+                            xArticulo.SetAttribute("Unidad", unidadBase.Rows[0]["COD_UND"].ToString());
                             xArticulo.SetAttribute("PrecioArt", DP.PrecioSinImpuestos.ToString());
                             xArticulo.SetAttribute("PrecioNormal", DP.PrecioAntesDeOferta.ToString());
-                            cantidad = Convert.ToDecimal("0" + trae.Rows[0]["EQV_UND"].ToString());
+                            cantidad = Convert.ToDecimal("0" + unidadBase.Rows[0]["EQV_UND"].ToString());
 
                             precioMasIva = "2 Precio " + DP.PrecioConImpuestos.ToString() + Environment.NewLine +
                                               "  PrecioArt " + DP.PrecioSinImpuestos.ToString() + Environment.NewLine +
@@ -203,8 +203,8 @@ public class Service : IService
                         {
                             queryBD = "SELECT  SUM(EXI_ALM) FROM tblExiPorAlmacen as a INNER JOIN tblcatalmacenes as b ON a.COD_ALM = b.COD_ALM WHERE b.COD_TIP=1 AND a.COD1_ART = '" + row["COD1_ART"].ToString() + "';";
                         }
-                        string ex = bd.stringValor(queryBD);
-                        decimal exis = Convert.ToDecimal((ex.Length==0) ? "0" : ex);
+                        string existencia = bd.stringValor(queryBD);
+                        decimal exis = Convert.ToDecimal((existencia.Length==0) ? "0" : existencia);
                         exis = exis / cantidad;
                         xArticulo.SetAttribute("Existencia", exis > 0 ? Math.Round(exis, 3).ToString() : "--");
                                         
@@ -219,7 +219,7 @@ public class Service : IService
                                 byte[] imgByte;
 
                                 imagen = Image.FromFile(row["ARCHIVO"].ToString());
-                                imgByte = this.ConverterDemo(imagen);
+                                imgByte = this.ImagenABytes(imagen);
                                 imagen.Dispose();
                                 if (Convert.ToBase64String(imgByte) != "System.Byte[]")
                                 {
@@ -283,7 +283,7 @@ public class Service : IService
                                 }
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
                             xArticulo.SetAttribute("Imagen", imgDefault);
                         }
@@ -304,7 +304,7 @@ public class Service : IService
         }
     }
 
-    byte[] ConverterDemo(Image x)
+    byte[] ImagenABytes(Image x)
     {
         ImageConverter _imageConverter = new ImageConverter();
         byte[] xByte = ((byte[])(_imageConverter.ConvertTo(x, typeof(byte[]))));
