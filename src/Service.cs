@@ -522,7 +522,7 @@ public class Service : IService
         string Mensaje = "";        
         bool valor = false;
         decimal descuento = new decimal(0);
-        decimal iart = new decimal(0);
+        decimal precioIva = new decimal(0);
         string nocaja = "";
         string canART = "";
         string cod1ART = "";
@@ -537,7 +537,7 @@ public class Service : IService
         string folio = "";
         string fecha = "";
         string impto = "";
-        decimal entero = new decimal(0);
+        decimal importe = new decimal(0);
         decimal total = new decimal(0);
         XmlDocument texto = new XmlDocument();
         texto.XmlResolver = null;
@@ -609,9 +609,7 @@ public class Service : IService
 
                         datos = bd.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART ='" + TextoSql(cod1ART) + "';");
                         
-                        string kri = "SELECT * FROM tblUndCosPreArt WHERE COD1_ART ='" + TextoSql(cod1ART) + "' AND  COD_UND ='" + TextoSql(unidad) + "'";
-                        
-                        tabla= bd.datatableBD(kri);
+                        tabla= bd.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART ='" + TextoSql(cod1ART) + "' AND  COD_UND ='" + TextoSql(unidad) + "'");
                         
                         desART = "";
                         imp2 = "";
@@ -622,23 +620,23 @@ public class Service : IService
                             imp2= bd.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + item["IMP2_ART"].ToString());
                             imp1 = bd.stringValor("SELECT POR_IMP FROM tblImpuestos WHERE COD_IMP =" + item["COD_IMP"].ToString());
                         }
-                        iart = 0;
+                        precioIva = 0;
                         impto = "";
                         foreach (DataRow item in tabla.Rows)
                         {
-                            iart = Convert.ToDecimal(item["PRE_IVA"].ToString());
+                            precioIva = Convert.ToDecimal(item["PRE_IVA"].ToString());
                             impto = item["IMPTO_IMP"].ToString();
                         }
 
-                        entero = Convert.ToDecimal(preART) * Convert.ToDecimal(canART);
-                        entero = Math.Round(entero, 2);
-                        total += entero;
+                        importe = Convert.ToDecimal(preART) * Convert.ToDecimal(canART);
+                        importe = Math.Round(importe, 2);
+                        total += importe;
 
                         decimal calculo;
-                        calculo = iart - Convert.ToDecimal(preART);
+                        calculo = precioIva - Convert.ToDecimal(preART);
                         if(calculo > Convert.ToDecimal(0.01))
                         {
-                            descuento = (iart - Convert.ToDecimal(preART)) * 100 / iart;
+                            descuento = (precioIva - Convert.ToDecimal(preART)) * 100 / precioIva;
                             if (descuento < 0)
                                 descuento = 0;
                         } else
@@ -654,7 +652,7 @@ public class Service : IService
                                 "CAJA_ORIGEN, IMP0_ART) values ("
                                 + NumeroSql(nocaja) + ", " + NumeroSql(canART) + ", '" + TextoSql(cod1ART) + "', '" + TextoSql(desART) + "', " + NumeroSql(preART) + ", "
                                 + NumeroSql(preLista) + ", '" + TextoSql(unidad) + "', " + imp2 + ", '" + TextoSql(caja) + "', '" + TextoSql(almacen) + "', " + descuento + ", "
-                                + entero + ", 0, '', " + imp1 + ", " + "0, 'PUBLIC', '" + TextoSql(folio) + "', '" + fecha + "', " + "0, " + "-1, " + "0, " + NumeroSql(impto) + ", '', " + "'', '', "
+                                + importe + ", 0, '', " + imp1 + ", " + "0, 'PUBLIC', '" + TextoSql(folio) + "', '" + fecha + "', " + "0, " + "-1, " + "0, " + NumeroSql(impto) + ", '', " + "'', '', "
                                 + "0, 0, 0);";
 
                         valor = bd.ejecuta(query);
