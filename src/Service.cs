@@ -159,11 +159,11 @@ public class Service : IService
 
                         XmlElement xArticulo = Precio.CreateElement("Articulo");                                                          
                    
-                        cantidad = new decimal(1);
+                        cantidad = 1m;
                         if (conxCodigoBarra.Rows.Count > 0)
                         {
-                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                                   conxCodigoBarra.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
+                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), 1m,
+                                   conxCodigoBarra.Rows[0]["COD_UND"].ToString(), 1, 0m, false, true);
 
                             xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
                             xArticulo.SetAttribute("Unidad", conxCodigoBarra.Rows[0]["COD_UND"].ToString());
@@ -179,8 +179,8 @@ public class Service : IService
                         {
                             queryBD = "SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + row["COD1_ART"].ToString() + "' AND EQV_UND=1;";
                             unidadBase = bd.datatableBD(queryBD);
-                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                                   unidadBase.Rows[0]["COD_UND"].ToString(), 1, new decimal(0), false, true);
+                            DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), 1m,
+                                   unidadBase.Rows[0]["COD_UND"].ToString(), 1, 0m, false, true);
 
                             xArticulo.SetAttribute("Precio", DP.PrecioConImpuestos.ToString());
                             xArticulo.SetAttribute("Unidad", unidadBase.Rows[0]["COD_UND"].ToString());
@@ -521,8 +521,8 @@ public class Service : IService
         string query = "";
         string Mensaje = "";        
         bool valor = false;
-        decimal descuento = new decimal(0);
-        decimal precioIva = new decimal(0);
+        decimal descuento = 0m;
+        decimal precioIva = 0m;
         string nocaja = "";
         string canART = "";
         string cod1ART = "";
@@ -537,8 +537,8 @@ public class Service : IService
         string folio = "";
         string fecha = "";
         string impto = "";
-        decimal importe = new decimal(0);
-        decimal total = new decimal(0);
+        decimal importe = 0m;
+        decimal total = 0m;
         XmlDocument texto = new XmlDocument();
         texto.XmlResolver = null;
         texto.LoadXml(xml);
@@ -634,7 +634,7 @@ public class Service : IService
 
                         decimal calculo;
                         calculo = precioIva - Convert.ToDecimal(preART);
-                        if(calculo > Convert.ToDecimal(0.01))
+                        if(calculo > 0.01m)
                         {
                             descuento = (precioIva - Convert.ToDecimal(preART)) * 100 / precioIva;
                             if (descuento < 0)
@@ -1735,8 +1735,8 @@ public class Service : IService
             string precio = "PUBLIC";
             foreach (DataRow itemu in unidad.Rows)
             {
-                DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), new decimal(1),
-                           itemu["COD_UND"].ToString(), 1, new decimal(0), false, true);
+                DP.DevuelvePrecio(clsBaseDatos.cxnBD, ref precio, row["COD1_ART"].ToString(), 1m,
+                           itemu["COD_UND"].ToString(), 1, 0m, false, true);
                 XmlElement xItemu = catalogo.CreateElement("Unidades_Articulo");
 
                 xItemu.SetAttribute("unidad_art", itemu["COD_UND"].ToString());
