@@ -337,11 +337,11 @@ public class Service : IService
 
             foreach (DataRow item in tabla.Rows)
             {
-                XmlElement xArticulo = xCaja.CreateElement("Caja");
-                xArticulo.SetAttribute("Codigo", item["COD_CAJ"].ToString());
-                xArticulo.SetAttribute("Descripcion", item["DES_CAJ"].ToString());
+                XmlElement caja = xCaja.CreateElement("Caja");
+                caja.SetAttribute("Codigo", item["COD_CAJ"].ToString());
+                caja.SetAttribute("Descripcion", item["DES_CAJ"].ToString());
 
-                xCaja.DocumentElement.AppendChild(xArticulo);
+                xCaja.DocumentElement.AppendChild(caja);
             }
         }
         return xCaja.InnerXml;
@@ -382,9 +382,9 @@ public class Service : IService
         finally
         {
             xCaja.LoadXml("<DATOS><Mensaje>" + Mensaje + "</Mensaje></DATOS>");
-            XmlElement xArticulo = xCaja.CreateElement("Caja");
-            xArticulo.SetAttribute("Estatus", estatus);
-            xCaja.DocumentElement.AppendChild(xArticulo);
+            XmlElement caja = xCaja.CreateElement("Caja");
+            caja.SetAttribute("Estatus", estatus);
+            xCaja.DocumentElement.AppendChild(caja);
         }
         return xCaja.InnerXml;
     }
@@ -425,10 +425,10 @@ public class Service : IService
             xCaja.LoadXml("<DATOS><Mensaje>" + Mensaje + "</Mensaje></DATOS>");
             foreach (DataRow item in tabla.Rows)
             {
-                XmlElement xArticulo = xCaja.CreateElement("Caja");
-                xArticulo.SetAttribute("Estatus", estatus);
+                XmlElement caja = xCaja.CreateElement("Caja");
+                caja.SetAttribute("Estatus", estatus);
 
-                xCaja.DocumentElement.AppendChild(xArticulo);
+                xCaja.DocumentElement.AppendChild(caja);
             }
         }
         return xCaja.InnerXml;
@@ -460,10 +460,10 @@ public class Service : IService
 
             foreach (DataRow item in tabla.Rows)
             {
-                XmlElement xArticulo = xCaja.CreateElement("Caja");
-                xArticulo.SetAttribute("Estatus", item["USO_CAJ"].ToString());
+                XmlElement caja = xCaja.CreateElement("Caja");
+                caja.SetAttribute("Estatus", item["USO_CAJ"].ToString());
 
-                xCaja.DocumentElement.AppendChild(xArticulo);
+                xCaja.DocumentElement.AppendChild(caja);
             }
         }
         return xCaja.InnerXml;
@@ -1010,16 +1010,16 @@ public class Service : IService
             foreach (DataRow row in tabla.Rows)
             {
 
-                XmlElement xArticulo = xUsuarios.CreateElement("Usuario");
-                xArticulo.SetAttribute("COD_USU", row["COD_USU"].ToString());
-                xArticulo.SetAttribute("PASS1_USU", Base64Decode(row["PASS1_USU"].ToString()));
-                xArticulo.SetAttribute("NOM_USU", row["NOM_USU"].ToString());
-                xArticulo.SetAttribute("ESTATUS", row["ESTATUS"].ToString());
-                xArticulo.SetAttribute("TIP_USU", row["TIP_USU"].ToString());
-                xArticulo.SetAttribute("COM_USU", row["COM_USU"].ToString());
-                xArticulo.SetAttribute("MAX_DES", row["MAX_DES"].ToString());
+                XmlElement usuario = xUsuarios.CreateElement("Usuario");
+                usuario.SetAttribute("COD_USU", row["COD_USU"].ToString());
+                usuario.SetAttribute("PASS1_USU", Base64Decode(row["PASS1_USU"].ToString()));
+                usuario.SetAttribute("NOM_USU", row["NOM_USU"].ToString());
+                usuario.SetAttribute("ESTATUS", row["ESTATUS"].ToString());
+                usuario.SetAttribute("TIP_USU", row["TIP_USU"].ToString());
+                usuario.SetAttribute("COM_USU", row["COM_USU"].ToString());
+                usuario.SetAttribute("MAX_DES", row["MAX_DES"].ToString());
 
-                xUsuarios.DocumentElement.AppendChild(xArticulo);
+                xUsuarios.DocumentElement.AppendChild(usuario);
             }
         }
 
