@@ -1622,14 +1622,14 @@ public class Service : IService
         catalogo.LoadXml("<DATOS><Mensaje>" + Mensaje + "</Mensaje></DATOS>");
 
 
-        long caja; //este valor se usa solo para castear el codigo en caso de ser mayor a 6 se evita el mismo.
+        long codigo; //este valor se usa solo para castear el codigo en caso de ser mayor a 6 se evita el mismo.
         string codigo_bascula; //se guarda el codigo del producto
         foreach (DataRow row in articulos.Rows)
         {
             codigo_bascula = "";
-            caja = 0;
+            codigo = 0;
             //si el codigo es menor a 6 digitos (int.max) intentar convertirlo 
-            if (row["COD1_ART"].ToString().Length < 6 && long.TryParse(row["COD1_ART"].ToString(), out caja))
+            if (row["COD1_ART"].ToString().Length < 6 && long.TryParse(row["COD1_ART"].ToString(), out codigo))
             {
                 //se busca si el codigo tiene codigos alternos 
                 query = "SELECT * FROM tblCodArticuloExtra WHERE COD_ART='" + row["COD1_ART"].ToString() + "'";
@@ -1684,7 +1684,7 @@ public class Service : IService
                     {
                         try
                         {
-                            caja = Convert.ToInt32(consulta_existencia.Rows[i]["CODART_EXTRA"].ToString());
+                            codigo = Convert.ToInt32(consulta_existencia.Rows[i]["CODART_EXTRA"].ToString());
                         }
                         catch
                         {
@@ -1694,23 +1694,23 @@ public class Service : IService
                     }
                     if (consulta_existencia.Rows.Count > 0)
                     {
-                        caja = Convert.ToInt32(consulta_existencia.Rows[0]["CODART_EXTRA"].ToString());
+                        codigo = Convert.ToInt32(consulta_existencia.Rows[0]["CODART_EXTRA"].ToString());
                     }
                     else
                     {
-                        caja = agrega(row["COD1_ART"].ToString());
+                        codigo = agrega(row["COD1_ART"].ToString());
                     }
                 }
                 else
                 {
-                    caja = agrega(row["COD1_ART"].ToString());
+                    codigo = agrega(row["COD1_ART"].ToString());
                 }
 
                 //salva lo que importa del codigo 
                 long xlong;
                 if(long.TryParse(row["COD1_ART"].ToString(), out xlong))
                 {
-                    codigo_bascula = xlong.ToString()+"";
+                    codigo_bascula = xlong.ToString();
                 }
                 else
                 {
@@ -1722,7 +1722,7 @@ public class Service : IService
 
             XmlElement xItem = catalogo.CreateElement("Generales_de_Articulo");
 
-            xItem.SetAttribute("codigo", caja.ToString());
+            xItem.SetAttribute("codigo", codigo.ToString());
             xItem.SetAttribute("descripcion1", row["DES1_ART"].ToString());
             xItem.SetAttribute("descripcion2", row["DES2_ART"].ToString());
             long yLong = 0;
@@ -1731,7 +1731,6 @@ public class Service : IService
 
             DataTable unidad = bd.datatableBD("SELECT a.COD_UND, COD1_ART, EQV_UND, PRE_UND, PRE_IVA, CVE_OFR, COS_PRO, COS_REP, COS_UCO, IMPTO_IMP, COD_BARRAS, PCIO_PUNTOS, b.PESA_UND  FROM tblUndCosPreArt as a INNER JOIN tblcatunidades as b ON a.COD_UND = b.COD_UND WHERE a.COD1_ART= '" + row["COD1_ART"].ToString() + "' AND a.EQV_UND = 1");
 
-            DataTable tablax = bd.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + row["COD1_ART"] + "' AND EQV_UND=1;");
             string precio = "PUBLIC";
             foreach (DataRow itemu in unidad.Rows)
             {
@@ -1754,7 +1753,7 @@ public class Service : IService
             {
                 XmlElement xItemp = catalogo.CreateElement("PreciosPorVolumen");
 
-                xItemp.SetAttribute("Code", caja.ToString());
+                xItemp.SetAttribute("Code", codigo.ToString());
                 xItemp.SetAttribute("Step", row_volumen["CAN_VOL"].ToString());
                 xItemp.SetAttribute("Price", row_volumen["PRE_IVA"].ToString());
 
