@@ -2109,8 +2109,6 @@ public class Service : IService
         string valor = "";
         string caja = "";
         string UltimoSurtido ="";
-        List<clsAlertas> listaValores = new List<clsAlertas>();
-        clsLista listango = new clsLista();
 
         try
         {

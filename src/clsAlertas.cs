@@ -22,7 +22,3 @@ public class clsRespuesta
     public string Codigo { get; set; }
     public string Mensaje { get; set; }
 }
-
-public class clsLista
-{
-}
