@@ -710,14 +710,12 @@ public class Service : IService
                         
             if(archivo.Length==0)
             {
-                DateTime newDate = DateTime.Now;
-                hora=newDate.AddHours(1);
+                hora = DateTime.Now.AddHours(1);
                 archivo = "Peticiones_" + DateTime.Now.ToString("yyyyMMdd") + "_" + DateTime.Now.ToString("HHmmss") + ".txt";
             } else if(DateTime.Now>=hora)
             {
                 archivo = "Peticiones_" + DateTime.Now.ToString("yyyyMMdd") + "_" + DateTime.Now.ToString("HHmmss") + ".txt";
-                DateTime newDate = DateTime.Now;
-                hora = newDate.AddHours(1);
+                hora = DateTime.Now.AddHours(1);
             }
             string path2 = path + archivo;
 
@@ -2047,8 +2045,7 @@ public class Service : IService
     ///<return>Byte[]  / null</return>
     private byte[] Encrypt(string data)
     {
-        byte[] enc = Encrypt(System.Text.Encoding.UTF8.GetBytes(data), "REPLACE_WITH_ENCRYPTION_KEY");
-        return enc;
+        return Encrypt(System.Text.Encoding.UTF8.GetBytes(data), "REPLACE_WITH_ENCRYPTION_KEY");
     }
 
     private byte[] Encrypt(byte[] data, string keyRSA)
