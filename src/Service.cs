@@ -1987,7 +1987,7 @@ public class Service : IService
         return Decrypt(data, "REPLACE_WITH_ENCRYPTION_KEY");
     }
 
-    private byte[] Decrypt(byte[] data, string keyRSA)
+    private byte[] Decrypt(byte[] data, string key)
     {
         SHA512Managed Hashing = new SHA512Managed();
         byte[] hash1 = null;
@@ -2001,7 +2001,7 @@ public class Service : IService
         {
             TripleDES cipher = TripleDES.Create();
 
-            hash1 = Hashing.ComputeHash(ASCIIEncoding.ASCII.GetBytes(keyRSA));
+            hash1 = Hashing.ComputeHash(ASCIIEncoding.ASCII.GetBytes(key));
             Hashing.Clear();
 
             //creation of Init Key(chiper IV)            
@@ -2048,7 +2048,7 @@ public class Service : IService
         return Encrypt(System.Text.Encoding.UTF8.GetBytes(data), "REPLACE_WITH_ENCRYPTION_KEY");
     }
 
-    private byte[] Encrypt(byte[] data, string keyRSA)
+    private byte[] Encrypt(byte[] data, string key)
     {
         SHA512Managed Hashing = new SHA512Managed();
         byte[] hash1 = null;
@@ -2062,7 +2062,7 @@ public class Service : IService
         {
             TripleDES cipher = TripleDES.Create();
 
-            hash1 = Hashing.ComputeHash(ASCIIEncoding.ASCII.GetBytes(keyRSA));
+            hash1 = Hashing.ComputeHash(ASCIIEncoding.ASCII.GetBytes(key));
             Hashing.Clear();
 
             //creation of Init Key(chiper IV)            
