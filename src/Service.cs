@@ -307,8 +307,7 @@ public class Service : IService
     byte[] ImagenABytes(Image x)
     {
         ImageConverter _imageConverter = new ImageConverter();
-        byte[] xByte = ((byte[])(_imageConverter.ConvertTo(x, typeof(byte[]))));
-        return xByte;
+        return (byte[])_imageConverter.ConvertTo(x, typeof(byte[]));
     }
 
     public string Cajas()
@@ -778,7 +777,6 @@ public class Service : IService
         {
             texto.XmlResolver = null;
             texto.LoadXml(xml);
-            XmlTextReader reader = new XmlTextReader(new System.IO.StringReader(texto.OuterXml));
 
             string Url = ConfigurationSettings.AppSettings["url"].ToString();
 
@@ -848,7 +846,6 @@ public class Service : IService
         bool valor = false;
 
         NotaDeVenta.ServiceClient objServiceClient = new NotaDeVenta.ServiceClient();
-        XmlTextReader reader = new XmlTextReader(new System.IO.StringReader(texto.OuterXml));
         System.ServiceModel.BasicHttpBinding httpbinding = new System.ServiceModel.BasicHttpBinding();
         httpbinding.MaxReceivedMessageSize = 1000000000;
         httpbinding.ReaderQuotas.MaxStringContentLength = 1000000000;
@@ -1344,8 +1341,7 @@ public class Service : IService
                 DataTable grupo = bd.datatableBD("SELECT COD1_ART, COD_GPO, COD_AGR  FROM tblGpoArticulos WHERE COD1_ART= '" + row["COD1_ART"].ToString() + "' ");
                 foreach (DataRow itemg in grupo.Rows)
                 {
-                    String grupoArt = "";
-                    grupoArt = bd.stringValor("SELECT DES_GPO FROM tblAgrupacionArt WHERE COD_GPO ='" + itemg["COD_GPO"].ToString() + "'");
+                    String grupoArt = bd.stringValor("SELECT DES_GPO FROM tblAgrupacionArt WHERE COD_GPO ='" + itemg["COD_GPO"].ToString() + "'");
 
                     DataTable grupoArt2 = bd.datatableBD("SELECT DES_AGR, BLOQ_CAMBIO, BLOQ_PCIO, META_VTA FROM tblCatAgrupacionArt WHERE COD_AGR ='" + itemg["COD_AGR"].ToString() + "'");
 
@@ -1919,8 +1915,7 @@ public class Service : IService
 
 
         query = "SELECT ORDEN_COD FROM  tblCodArticuloExtra WHERE COD_ART = '" + COD1_ART + "' order by ORDEN_COD desc";
-        DataTable temporal = new DataTable();
-        temporal = bd.datatableBD(query);
+        DataTable temporal = bd.datatableBD(query);
         int orden_codigo = 2;
         
         if(temporal.Rows.Count>0)
