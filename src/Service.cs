@@ -1198,28 +1198,26 @@ public class Service : IService
             {
                 articulos = bd.datatableBD("SELECT DISTINCT(COD1_ART) FROM tblGpoArticulos WHERE COD_AGR IN (" + Grupos.Substring(0, Grupos.Length - 1) + ")  order by COD1_ART;", codigosGrupo.ToArray());
             }
+            if (receta == false)
             {
-                if (receta == false)
+                if (segmentables)
                 {
-                    if (segmentables)
-                    {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "'";
-                    }
-                    else
-                    {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "')";
-                    }
+                    query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "'";
                 }
                 else
                 {
-                    if (segmentables)
-                    {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0 ";
-                    }
-                    else
-                    {
-                        query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0)";
-                    }
+                    query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "')";
+                }
+            }
+            else
+            {
+                if (segmentables)
+                {
+                    query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0 ";
+                }
+                else
+                {
+                    query = "SELECT COD1_ART, DES1_ART, DES2_ART, COD_MON, PTO_MAR, COD_IMP, IMP2_ART, EXI_ACT, ARCHIVO, ART_PAQ, FEC_UCO, FEC_VEN, FEC_ING, FEC_UCP, COD_TIPO, ES_SERVICIO, COD_AIM, REST_PTOS, COD_EMPRESA, VTA_SOLOBASE, ART_CAD, UND_CFDI, EQV_IMP1, EQV_IMP2, CVE_CFDI, ES_ANTIBIOTICO, FEC_CAMBIO, IMGBIT_ART FROM tblCatArticulos WHERE COD_TIPO <> 2 AND COD_TIPO <> 3 AND (FEC_ING >= '" + FechaUltimaActualizacion + "' OR FEC_UCP >= '" + FechaUltimaActualizacion + "' OR FEC_CAMBIO >= '" + FechaUltimaActualizacion + "' OR ART_PAQ <> 0)";
                 }
             }
             tabla = bd.datatableBD(query);
